@@ -477,6 +477,19 @@ namespace MyDirtyHoe
         {
             CommandManager.Instance.AddConsoleCommand(new RemoveForestry());
             CommandManager.Instance.AddConsoleCommand(new RemovePieces());
+            CommandManager.Instance.AddConsoleCommand(new ResetTerrainCommand());
+        }
+
+        /// <summary>
+        /// Shows the Reset Message with the number of edits reset, as the hotkey does: only when the
+        /// template contains {0}.
+        /// </summary>
+        internal static void ShowResetMessage(int editsReset)
+        {
+            if (resetMessage.Value.Length > 0 && resetMessage.Value.Contains("{0}"))
+            {
+                Player.m_localPlayer.Message(MessageHud.MessageType.Center, string.Format(resetMessage.Value, editsReset));
+            }
         }
         
         /// <summary>
