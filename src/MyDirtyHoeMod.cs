@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -958,6 +959,61 @@ namespace MyDirtyHoe
                 if (__instance.m_settings.m_paintCleared)
                 {
                     __instance.m_settings.m_paintRadius += lastTotalDelta;
+                }
+            }
+        }
+
+        /// <summary>
+        /// While Mod Key is held, a levelling TerrainOp resets the terrain within Tool Radius, or
+        /// within its own level radius when that setting is 0, instead of levelling, and its object
+        /// is removed. It runs after TerrainOp_Patch, so the radius includes the scroll change.
+        /// </summary>
+        [HarmonyPatch(typeof(TerrainOp), nameof(TerrainOp.Awake))]
+        private static class TerrainOp_Reset_Patch
+        {
+            [HarmonyPriority(Priority.Low)]
+            private static bool Prefix(TerrainOp __instance)
+            {
+                if (!__instance.m_settings.m_level || !KeyUtils.CheckKeyHeld(modKey.Value))
+                {
+                    return true;
+                }
+
+                float radius = toolRadius.Value > 0f ? toolRadius.Value : __instance.m_settings.m_levelRadius;
+                ShowResetMessage(ResetTerrain(__instance.transform.position, radius));
+                Destroy(__instance.gameObject);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The game clamps level and raise results to -8..8 m from the original ground; these
+        /// constants are replaced with Min() and Max() from the Heightmap settings.
+        /// </summary>
+        [HarmonyPatch]
+        private static class TerrainComp_Patch
+        {
+            private static IEnumerable<MethodBase> TargetMethods()
+            {
+                yield return AccessTools.Method(typeof(TerrainComp), "LevelTerrain");
+                yield return AccessTools.Method(typeof(TerrainComp), "RaiseTerrain");
+            }
+
+            private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+            {
+                foreach (CodeInstruction instruction in instructions)
+                {
+                    if (instruction.opcode == OpCodes.Ldc_R4 && (float)instruction.operand == -8f)
+                    {
+                        instruction.opcode = OpCodes.Call;
+                        instruction.operand = AccessTools.Method(typeof(MyDirtyHoeMod), nameof(Min));
+                    }
+                    else if (instruction.opcode == OpCodes.Ldc_R4 && (float)instruction.operand == 8f)
+                    {
+                        instruction.opcode = OpCodes.Call;
+                        instruction.operand = AccessTools.Method(typeof(MyDirtyHoeMod), nameof(Max));
+                    }
+                    yield return instruction;
                 }
             }
         }
