@@ -171,12 +171,7 @@ namespace MyDirtyHoe
                 Player.m_localPlayer)
             {
                 int editsReset = ResetTerrain(Player.m_localPlayer.transform.position, hotKeyRadius.Value);
-                // The message only appears if the template contains {0}. An empty template, or one
-                // without the placeholder, shows nothing.
-                if (resetMessage.Value.Length > 0 && resetMessage.Value.Contains("{0}"))
-                {
-                    Player.m_localPlayer.Message(MessageHud.MessageType.Center, string.Format(resetMessage.Value, editsReset));
-                }
+                ShowResetMessage(editsReset);
             }
 
         }
@@ -482,8 +477,8 @@ namespace MyDirtyHoe
         }
 
         /// <summary>
-        /// Shows the Reset Message with the number of edits reset, as the hotkey does: only when the
-        /// template contains {0}.
+        /// Shows the Reset Message with the number of edits reset. The message only appears if the
+        /// template contains {0}. An empty template, or one without the placeholder, shows nothing.
         /// </summary>
         internal static void ShowResetMessage(int editsReset)
         {
