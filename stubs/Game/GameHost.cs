@@ -139,8 +139,9 @@ public sealed class GameHost
                 GameObject spawned = Object.Instantiate(ZNetScene.instance.GetPrefab(words[1]), new Vector3(Number(words[2]), 0f, Number(words[3])));
                 if (words.Length > 4)
                 {
-                    spawned.GetComponent<Piece>()?.SetCreator(long.Parse(words[4], CultureInfo.InvariantCulture));
-                    spawned.GetComponent<ZNetView>().m_owner = long.Parse(words[4], CultureInfo.InvariantCulture);
+                    long creator = long.Parse(words[4], CultureInfo.InvariantCulture);
+                    spawned.GetComponent<Piece>()?.SetCreator(creator);
+                    spawned.GetComponent<ZNetView>().m_owner = creator;
                 }
                 Debug.Log("spawned " + spawned.name + " at " + spawned.transform.position);
                 break;
