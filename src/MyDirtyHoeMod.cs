@@ -870,10 +870,9 @@ namespace MyDirtyHoe
             }
 
             float originalRadius = 0f;
-            // The modded radius never drops below 0. lastTotalDelta is not clamped, though, so it
-            // can run further negative than the visible radius.
+            // The modded radius never drops below 0, and lastTotalDelta follows it from the
+            // baseline, so a placed operation matches the visible radius.
             float moddedRadius = Mathf.Max(lastModdedRadius + delta, 0f);
-            lastTotalDelta += delta;
 
             // On the first change, the baseline is taken from the largest radius among the
             // operations this piece has enabled. Each later check only replaces it if it is
@@ -912,6 +911,7 @@ namespace MyDirtyHoe
             }
 
             lastModdedRadius = moddedRadius;
+            lastTotalDelta = lastModdedRadius - lastOriginalRadius;
 
             // Scaling is proportional to the baseline. With a baseline of 3 and a modded radius of
             // 4.5, the ghost is scaled by 1.5 on every axis. It is skipped while either value is

@@ -59,12 +59,15 @@ namespace MyDirtyHoe.Tests
         }
 
         [Fact]
-        public void Tool_radius_never_goes_below_zero()
+        public void Tool_radius_never_goes_below_zero_and_placed_tools_match_the_ghost()
         {
-            string output = game.Run("equip DirtyHoe", "select mm_raise", "hold left ctrl", "scroll 1", "scroll -20", "scroll 1", "status");
+            string output = game.Run("resetterrain 500", "equip DirtyHoe", "select mm_raise", "hold left ctrl", "scroll 1", "scroll -20", "scroll 1",
+                "status", "place 2 2", "scroll 5", "place 20 20", "status");
             game.Run("release left ctrl", "unequip");
 
             Assert.Contains("_GhostOnly scale (0.1, 0.1, 0.1)", output);
+            Assert.Contains("_GhostOnly scale (0.6, 0.6, 0.6)", output);
+            Assert.EndsWith("terrain: 6 heights modified, 0 cells painted, level 0.5 to 0.5\n", output);
         }
 
         [Fact]
