@@ -6,7 +6,6 @@ using MyDirtyHoe.ConsoleCommands;
 
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 
@@ -15,11 +14,9 @@ using UnityEngine.Rendering;
 
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using Jotunn;
-using static Jotunn.Managers.CreatureManager;
 
 namespace MyDirtyHoe
 {

@@ -19,8 +19,6 @@ public class PlayerProfile
     public long GetPlayerID() => 1;
 }
 
-public class Skills { }
-
 public class Hud
 {
     // The host has no piece menu.

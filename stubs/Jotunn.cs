@@ -139,12 +139,6 @@ namespace Jotunn.Entities
     }
 }
 
-namespace Jotunn.Extensions
-{
-    // The plug-in imports this namespace but calls none of its extension methods.
-    public static class ObjectExtensions { }
-}
-
 namespace Jotunn.Managers
 {
     public class PrefabManager
@@ -236,9 +230,6 @@ namespace Jotunn.Managers
             Logger.LogInfo("Added console command " + cmd.Name);
         }
     }
-
-    // The plug-in imports this class with using static but calls none of its members.
-    public class CreatureManager { }
 }
 
 namespace Jotunn.Utils

@@ -1,8 +1,5 @@
-using Jotunn;
 using Jotunn.Entities;
 using UnityEngine;
-using static Skills;
-using Jotunn.Configs;
 namespace MyDirtyHoe.ConsoleCommands
 {
     /// <summary>

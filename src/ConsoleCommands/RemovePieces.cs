@@ -1,9 +1,6 @@
-using Jotunn;
 using Jotunn.Entities;
 using System.Collections.Generic;
 using UnityEngine;
-using static Skills;
-using Jotunn.Configs;
 using System.Linq;
 
 namespace MyDirtyHoe.ConsoleCommands
