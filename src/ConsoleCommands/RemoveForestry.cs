@@ -21,34 +21,33 @@ namespace MyDirtyHoe.ConsoleCommands
 
         {
 
-            var playerId = Game.instance.GetPlayerProfile().GetPlayerID();
             Player p = Player.m_localPlayer;
             // Each type is gathered from the whole scene and then filtered by distance; the check
             // is strict, so an object exactly at the radius stays.
-            TreeBase[] tree = UnityEngine.Object.FindObjectsOfType<TreeBase>();   //find all objects that inherit the TreeBase class
-            Destructible[] destuctibles = UnityEngine.Object.FindObjectsOfType<Destructible>();   //find all objects that inherit the Destructible class
+            TreeBase[] trees = UnityEngine.Object.FindObjectsOfType<TreeBase>();   //find all objects that inherit the TreeBase class
+            Destructible[] destructibles = UnityEngine.Object.FindObjectsOfType<Destructible>();   //find all objects that inherit the Destructible class
             Pickable[] pickables = UnityEngine.Object.FindObjectsOfType<Pickable>(); //find all objects that inherit the Pickable class
 
 
 
-            for (int i = 0; i < tree.Length; i++)
+            for (int i = 0; i < trees.Length; i++)
             {
 
-                    if (Vector3.Distance(tree[i].transform.position, p.transform.position) < MyDirtyHoeMod.forestRadius.Value)
+                    if (Vector3.Distance(trees[i].transform.position, p.transform.position) < MyDirtyHoeMod.forestRadius.Value)
                     {
-                        tree[i].GetComponent<ZNetView>().Destroy();   //check the tre is within the minimum radius, then destroy it
+                        trees[i].GetComponent<ZNetView>().Destroy();   //check the tree is within the minimum radius, then destroy it
 
                 }
             }
                 
-            for (int i = 0; i < destuctibles.Length; i++)
+            for (int i = 0; i < destructibles.Length; i++)
             {
                 // Destructibles of any other type are left standing.
-                if (destuctibles[i].m_destructibleType == DestructibleType.Tree || destuctibles[i].m_destructibleType == DestructibleType.Default)  //check if the destructible is a Tree or Default
+                if (destructibles[i].m_destructibleType == DestructibleType.Tree || destructibles[i].m_destructibleType == DestructibleType.Default)  //check if the destructible is a Tree or Default
                 {
-                    if (Vector3.Distance(destuctibles[i].transform.position, p.transform.position) < MyDirtyHoeMod.forestRadius.Value)
+                    if (Vector3.Distance(destructibles[i].transform.position, p.transform.position) < MyDirtyHoeMod.forestRadius.Value)
                     {
-                        destuctibles[i].GetComponent<ZNetView>().Destroy(); //check the destructible is within the minimum radius, then destroy it
+                        destructibles[i].GetComponent<ZNetView>().Destroy(); //check the destructible is within the minimum radius, then destroy it
                     }
                 }
             }

@@ -23,7 +23,6 @@ namespace MyDirtyHoe.ConsoleCommands
         {
 
             Piece[] pieces = UnityEngine.Object.FindObjectsOfType<Piece>();
-            var playerId = Game.instance.GetPlayerProfile().GetPlayerID();
             Player p = Player.m_localPlayer;
             // Must run before the loop, because IsCreator only passes for pieces claimed here or
             // already owned.
