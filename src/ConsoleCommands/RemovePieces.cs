@@ -13,7 +13,7 @@ namespace MyDirtyHoe.ConsoleCommands
 
     {
         public static List<Vector3> treeRadiuses = new List<Vector3>();
-        public static List<Piece> sPieces = new List<Piece>();
+        public static List<Piece> nearbyPieces = new List<Piece>();
         public override string Name => "remove_pieces";
 
         public override string Help => "removes all structures around the player in a " + MyDirtyHoeMod.pieceRadius.Value + "m radius";
@@ -26,7 +26,7 @@ namespace MyDirtyHoe.ConsoleCommands
             Player p = Player.m_localPlayer;
             // Must run before the loop, because IsCreator only passes for pieces claimed here or
             // already owned.
-            GetNearbySPieces();
+            ClaimNearbyPieces();
 
 
             for (int i = 0; i < pieces.Length; i++)
@@ -39,14 +39,14 @@ namespace MyDirtyHoe.ConsoleCommands
         }
 
 
-        private static void GetNearbySPieces()
+        private static void ClaimNearbyPieces()
         {
             Player p = Player.m_localPlayer;
-            sPieces.Clear();
-            Piece.GetAllPiecesInRadius(p.transform.position, MyDirtyHoeMod.pieceRadius.Value, sPieces);
-            // Pieces whose category value is 0 are not claimed.
-            sPieces = sPieces.Where(pc => (uint)pc.m_category > 0U).ToList();
-            foreach (Piece piece in sPieces)
+            nearbyPieces.Clear();
+            Piece.GetAllPiecesInRadius(p.transform.position, MyDirtyHoeMod.pieceRadius.Value, nearbyPieces);
+            // Misc pieces are not claimed.
+            nearbyPieces = nearbyPieces.Where(pc => pc.m_category != Piece.PieceCategory.Misc).ToList();
+            foreach (Piece piece in nearbyPieces)
                 piece.SetCreator(Game.instance.GetPlayerProfile().GetPlayerID());
         }
     }
