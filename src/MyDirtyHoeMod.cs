@@ -860,7 +860,7 @@ namespace MyDirtyHoe
                 return;
             }
             
-            TerrainOp? terrainOp = structure?.gameObject.GetComponent<TerrainOp>();
+            TerrainOp? terrainOp = structure.gameObject.GetComponent<TerrainOp>();
             if (terrainOp == null)
             {
                 return;
